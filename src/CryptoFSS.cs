@@ -5,7 +5,6 @@ using System.Xml;
 using GostCryptography;
 using GostCryptography.Base;
 using GostCryptography.Config;
-using GostCryptography.Native;
 using GostCryptography.Xml;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;

@@ -1,13 +1,8 @@
 using System.Xml;
 using System.Text.Json.Nodes;
 using System.Security.Cryptography;
-using Gost2012.PKSC7;
 
 using GostCryptography.Base;
-using GostCryptography.Gost_28147_89;
-using GostCryptography.Gost_28147_89.Wrap;
-using GostCryptography.Gost_R3410;
-using GostCryptography.Pkcs;
 
 #nullable enable
 

@@ -41,6 +41,7 @@ namespace FssAgent
             "getLNListByDate" => new FSSRequest_getLNListByDate(),
             "getLNData" => new FSSRequest_getLNData(),
             "prParseFilelnlpu" => new FSSRequest_prParseFilelnlpu(),
+            "disableLn" => new FSSRequest_disableLn(),
 //неизвестный запрос
             _ => throw new Exception("Invalid request name: " + name)
         };
@@ -290,4 +291,9 @@ namespace FssAgent
             await Program.gwApi!.Query("MD_RESPONSE_ERROR", body, 1);
         }
     } //класс FssDoc
+
+    public enum FssDocStatus
+    {
+        created, ready, processing, done, error, loadError
+    }
 } /*namespace*/

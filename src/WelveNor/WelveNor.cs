@@ -52,22 +52,22 @@ namespace WelveNor
     /// <summary>
     /// Column name to raw JSON cell value; cells are not converted to .NET types.
     /// </summary>
-    public class Row : Dictionary<string, Object>
+    public class Row : Dictionary<string, dynamic>
     {
     }
 
     public class Cursor : List<Row>
     {
     }
-    public class QueryResult : Dictionary<string, Object>
+    public class QueryResult : Dictionary<string, dynamic>
     {
     }
 
     internal class GatewayApi
     {
-        public string address;
-        public string token;
-        public string project;
+        public string address = "";
+        public string token = "";
+        public string project = "";
 
         public delegate void InvalidTokenEvent();
         public InvalidTokenEvent OnInvalidToken = delegate { };
