@@ -10,7 +10,7 @@ using System.Windows.Forms;
 namespace FssAgent
 {
     /// <summary>
-    /// Главное окно: настройки, вход в Welranix, список запросов и их обработка.
+    /// The main window: settings, the gateway login, the request list and its processing.
     /// </summary>
     class MainForm : Form
     {
@@ -65,7 +65,7 @@ namespace FssAgent
             Controls.Add(status);
 
             LoadSettings();
-            // OnCertChanged приходит из потока таймера CertUpdater
+            // OnCertChanged comes from CertUpdater's timer thread
             Program.certUpd.OnCertChanged += () =>
             {
                 if (IsHandleCreated)
@@ -152,6 +152,7 @@ namespace FssAgent
                 ApplySettings();
                 Program.settings.Save();
                 Program.certUpd.Reload();
+                UpdateCert();
                 var missing = Program.settings.CheckSettings();
                 MessageBox.Show(missing.Count == 0 ? "Настройки сохранены" : "Настройки сохранены, но:\n" + string.Join("\n", missing), Text);
             }
@@ -212,8 +213,8 @@ namespace FssAgent
         }
 
         /// <summary>
-        /// Работа со списком по одной за раз; ошибка показывается сообщением или, при
-        /// автообработке, в строке состояния.
+        /// Runs one list operation at a time; an error is shown as a message, or in the status
+        /// line when auto-processing.
         /// </summary>
         async void Run(Func<Task> work, bool quiet = false)
         {

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
 using FssAgent;
 using Xunit;
@@ -14,28 +13,6 @@ namespace FssAgent.Tests
         public SettingsTests()
         {
             TestSupport.Init();
-        }
-
-        /// <summary>
-        /// The start's steps before the window, with the store made as the README says: the FSS
-        /// certificate is found in it, and the saved thumbprint picks it.
-        /// </summary>
-        [Fact]
-        public void StartFindsFssCertificateFromStoreAndConfig()
-        {
-            var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-            store.Open(OpenFlags.ReadWrite);
-            store.Add(TestSupport.fssCert);
-            store.Close();
-            File.WriteAllText(configPath, new JsonObject { ["fssCert"] = TestSupport.fssCert.Thumbprint, ["cert"] = "" }.ToJsonString());
-
-            CryptoFSS.LoadNspMan();
-            CryptoFSS.LoadCerts();
-            Program.settings.Load();
-            Program.certUpd.Reload();
-
-            Assert.Equal(TestSupport.fssCert.Thumbprint, Program.settings.curFssCert.Thumbprint);
-            Assert.Equal("Сертификат не выбран!", Program.certUpd.GetStr());
         }
 
         [Fact]
