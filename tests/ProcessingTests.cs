@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
@@ -164,10 +163,6 @@ namespace FssAgent.Tests
         [Fact]
         public void StartedProgramAutoProcessesQueue()
         {
-            var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-            store.Open(OpenFlags.ReadWrite);
-            store.Add(TestSupport.fssCert);
-            store.Close();
             File.WriteAllText("data/config.json", new JsonObject
             {
                 ["address"] = Program.gwApi.address, ["project"] = "eln", ["token"] = Program.gwApi.token,

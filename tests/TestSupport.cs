@@ -27,9 +27,10 @@ using Xunit;
 namespace FssAgent.Tests
 {
     /// <summary>
-    /// What the program sets up before its window: the working directory holding data/ and the
-    /// namespace manager. CertUpdater's 5 s timer is stopped, since it clears a certificate that
-    /// is not in the store and the tests hand theirs to Program.certUpd.cert directly.
+    /// What the program's start needs: the working directory holding data/, the namespace
+    /// manager, and the store My holding the FSS certificate (as the README makes it).
+    /// CertUpdater's 5 s timer is stopped, since it clears a certificate that is not in the
+    /// store and the tests hand theirs to Program.certUpd.cert directly.
     /// </summary>
     static class TestSupport
     {
@@ -41,6 +42,10 @@ namespace FssAgent.Tests
         {
             Directory.SetCurrentDirectory(dir);
             CryptoFSS.LoadNspMan();
+            var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadWrite);
+            store.Add(fssCert);
+            store.Close();
             var timer = (System.Timers.Timer)typeof(CertUpdater).GetField("tim", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Program.certUpd);
             timer.Stop();
             userCert = MakeCert("CN=Тестовый врач", true);
