@@ -26,6 +26,7 @@ namespace FssAgent
         Timer autoTimer = new Timer { Interval = 10000 };
         FssDocs docs = new FssDocs();
         bool busy;
+        static readonly JsonSerializerOptions jsonOptions = new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
         public MainForm()
         {
@@ -250,15 +251,7 @@ namespace FssAgent
             lvDocs.Items.Clear();
             foreach (var doc in docs.items)
             {
-                string name;
-                try
-                {
-                    name = doc.fssRequest.GetName();
-                }
-                catch (Exception)
-                {
-                    name = doc.requestName;
-                }
+                string name = Describe(() => doc.fssRequest.GetName(), doc.requestName);
                 string error = (string)doc.responseJson?["message"] ?? doc.lastExceptionMessage;
                 lvDocs.Items.Add(new ListViewItem(new[] { doc.id, name, FssDoc.statusStr[doc.status], error }) { Tag = doc });
             }
@@ -270,17 +263,22 @@ namespace FssAgent
             if (lvDocs.SelectedItems.Count == 0)
                 return;
             var doc = (FssDoc)lvDocs.SelectedItems[0].Tag;
-            string description;
+            tbDetails.Text = Describe(() => doc.fssRequest.GetDescription(), "") + "\r\n\r\n" + doc.responseJson?.ToJsonString(jsonOptions);
+        }
+
+        /// <summary>
+        /// A request that failed to load may lack the parameters its name or description reads.
+        /// </summary>
+        static string Describe(Func<string> text, string fallback)
+        {
             try
             {
-                description = doc.fssRequest.GetDescription();
+                return text();
             }
             catch (Exception)
             {
-                description = "";
+                return fallback;
             }
-            var options = new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
-            tbDetails.Text = description + "\r\n\r\n" + doc.responseJson?.ToJsonString(options);
         }
     }
 }

@@ -10,7 +10,6 @@ using System.Text;
 using System.Xml;
 using GostCryptography.Base;
 using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Digests;
 using Org.BouncyCastle.Crypto.Engines;
 using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Macs;
@@ -102,12 +101,7 @@ namespace GostCryptography.Xml
             byte[] ukm = SecureRandom.GetNextBytes(random, 8);
             byte[] kek = Vko((ECPrivateKeyParameters)ephemeral.Private, recipient.Q, ukm);
 
-            var engine = new Gost28147Engine();
-            engine.Init(true, new KeyParameter(kek));
-            var wrapped = new byte[32];
-            for (int i = 0; i < 32; i += 8)
-                engine.ProcessBlock(sessionKey, i, wrapped, i);
-            return Arrays.ConcatenateAll(ukm, wrapped, Mac(kek, ukm, sessionKey),
+            return Arrays.ConcatenateAll(ukm, Ecb(true, kek, sessionKey, 0), Mac(kek, ukm, sessionKey),
                 ((ECPublicKeyParameters)ephemeral.Public).Q.GetEncoded(false));
         }
 
@@ -117,11 +111,7 @@ namespace GostCryptography.Xml
             ECPoint ephemeral = key.Parameters.Curve.DecodePoint(Arrays.CopyOfRange(value, 44, value.Length));
             byte[] kek = Vko(key, ephemeral, ukm);
 
-            var engine = new Gost28147Engine();
-            engine.Init(false, new KeyParameter(kek));
-            var sessionKey = new byte[32];
-            for (int i = 0; i < 32; i += 8)
-                engine.ProcessBlock(value, 8 + i, sessionKey, i);
+            byte[] sessionKey = Ecb(false, kek, value, 8);
             if (!Arrays.FixedTimeEquals(Mac(kek, ukm, sessionKey), Arrays.CopyOfRange(value, 40, 44)))
                 throw new InvalidCipherTextException("Неверная имитовставка ключа");
             return sessionKey;
@@ -137,11 +127,20 @@ namespace GostCryptography.Xml
             BigInteger k = parameters.H.Multiply(new BigInteger(1, Arrays.Reverse(ukm))).Multiply(key.D).Mod(parameters.N);
             ECPoint p = point.Multiply(k).Normalize();
             byte[] xy = Arrays.Concatenate(Arrays.Reverse(p.AffineXCoord.GetEncoded()), Arrays.Reverse(p.AffineYCoord.GetEncoded()));
-            var digest = new Gost3411_2012_256Digest();
-            digest.BlockUpdate(xy, 0, xy.Length);
-            var kek = new byte[32];
-            digest.DoFinal(kek, 0);
-            return kek;
+            return new Gost3411_2012_256().ComputeHash(xy);
+        }
+
+        /// <summary>
+        /// GOST 28147-89 in simple replacement over the 32 bytes of a key from offset.
+        /// </summary>
+        static byte[] Ecb(bool forEncryption, byte[] kek, byte[] input, int offset)
+        {
+            var engine = new Gost28147Engine();
+            engine.Init(forEncryption, new KeyParameter(kek));
+            var output = new byte[32];
+            for (int i = 0; i < 32; i += 8)
+                engine.ProcessBlock(input, offset + i, output, i);
+            return output;
         }
 
         static byte[] Mac(byte[] kek, byte[] ukm, byte[] sessionKey)
