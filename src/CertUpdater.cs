@@ -67,9 +67,9 @@ namespace FssAgent
                     oldCert = Program.certUpd.allCerts[idx];
             }
 
-            // Compared by reference; objects from a new scan differ from earlier ones, so a found
-            // certificate fires the event again on every reload.
-            if (oldCert != cert)
+            // Compared by thumbprint, as a new scan gives new objects for the same certificate, so
+            // the event fires only when the found certificate appears, goes or is another one.
+            if (oldCert?.Thumbprint != cert?.Thumbprint)
             {
                 cert = oldCert;
                 OnCertChanged();

@@ -168,11 +168,11 @@ namespace FssAgent
                     // LoadResponse receives the agent's own certificate, so the fund's reply is
                     // decoded and decrypted here before it reaches the gateway.
                     responseJson = fssRequest!.LoadResponse(responseText!, Program.certUpd!.cert!); //декодировать ответ, расшифровать КЕК, из фсс запрос в виде json
-                    await SendResultToWelranix(); //записать результат в МДБ
+                    if (requestJson == null) await SendResultToWelranix(); //записать результат в МДБ
                 }
                 else
                 {
-                    await SendXMLToWelranix();
+                    if (requestJson == null) await SendXMLToWelranix();
                     responseJson = new JsonObject();
                     responseJson["result"] = "OK";
                 }
@@ -193,6 +193,7 @@ namespace FssAgent
                 // error; if that call throws too, its message goes to sendErrorError and the
                 // status stays error.
                 responseJson["errorSended"] = false;
+                if (requestJson != null) return; // a test request has no gateway row to report to
                 try
                 {
                     await SendErrorToWelranix(); //записать ошибку в МДБ
@@ -264,8 +265,8 @@ namespace FssAgent
         private async Task SendXMLToWelranix()
         {
             JsonObject body = new JsonObject();
-            // id must be a decimal integer string, as LoadRow sets it; a document loaded from test
-            // JSON has no id and fails here.
+            // id must be a decimal integer string, as LoadRow sets it; a test request (requestJson
+            // set by LoadTestJson) has no row on the gateway and never comes here.
             body["id"] = int.Parse(id!);
             body["xml"] = fssRequest!.request!.OuterXml;
             await Program.gwApi!.Query("MD_RESPONSE_SIGN", body, 1);

@@ -49,10 +49,16 @@ namespace FssAgent.Tests
             var doc = docs.items[6];
             Program.certUpd.cert = TestSupport.userCert;
             await doc.Process();
+            Assert.Equal(FssDocStatus.done, doc.status);
             doc.WriteTestOut();
             var written = new XmlDocument();
             written.Load("data/test-out/prParseFilelnlpu_1_1.xml");
             Assert.Equal(2, written.GetElementsByTagName("Signature", FSSRequest.dsNS).Count);
+
+            Program.certUpd.cert = null;
+            await docs.items[0].Process();
+            Assert.Equal(FssDocStatus.error, docs.items[0].status);
+            Assert.Equal("FssSignException", docs.items[0].lastException);
         }
     }
 }
