@@ -163,8 +163,8 @@ namespace FssAgent {
         }
 
         /// <summary>
-        /// Tries string first, then bool; numbers and other values come back as "", which the XML
-        /// builder then treats as empty.
+        /// Tries string first, then bool; a number comes back as its JSON text, and other values
+        /// as "", which the XML builder then treats as empty.
         /// </summary>
         protected static String JsonValToString( JsonNode jsonVal ) {
             if( jsonVal == null ) {
@@ -176,6 +176,9 @@ namespace FssAgent {
             try {
                 return (bool)(jsonVal) ? "true" : "false";
             } catch( Exception ) {}
+            if( jsonVal.GetValueKind() == System.Text.Json.JsonValueKind.Number ) {
+                return jsonVal.ToJsonString();
+            }
             return "";
         }
         

@@ -62,6 +62,7 @@ namespace FssAgent.Tests
             string lnCode = (string)Response(first[0]);
             var closing = TestParams("prParseFilelnlpu_1_2", lnCode);
             closing["pXmlFile"]["lnResult"] = new JsonObject { ["returnDateLpu"] = "2026-12-11" };
+            closing["pXmlFile"]["reason1"] = 1;
             var byCode = new JsonObject { ["ogrn"] = ogrn, ["lnCode"] = lnCode, ["snils"] = "12345678901" };
 
             var ids = servers.Queue(
@@ -88,7 +89,7 @@ namespace FssAgent.Tests
             Assert.Equal($"[{{\"lnCode\":\"{lnCode}\",\"lnDate\":\"2026-12-01\",\"lnState\":\"030\",\"lpuOgrn\":\"{ogrn}\"}}]", Response(ids[5]).ToJsonString());
             Assert.Equal($"[{{\"lnCode\":\"{lnCode}\",\"lnState\":\"030\",\"snils\":\"12345678901\"}}]", Response(ids[6]).ToJsonString());
             var data = Response(ids[7]);
-            Assert.Equal(("Иванов", "2026-12-11"), ((string)data["surname"], (string)data["lnResult"]["returnDateLpu"]));
+            Assert.Equal(("Иванов", "2026-12-11", "1"), ((string)data["surname"], (string)data["lnResult"]["returnDateLpu"], (string)data["reason1"]));
             Assert.Equal(new[] { "2026-12-05", "2026-12-10" }, data["treatPeriods"].AsArray().Select(p => (string)p["treatPeriod"]["treatDt2"]));
             Assert.Equal("OK", (string)Response(ids[8]));
             Assert.Equal("090", (string)Response(ids[9])[0]["lnState"]);

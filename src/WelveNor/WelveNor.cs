@@ -34,11 +34,11 @@ namespace WelveNor
             catch (Exception)
             {
             }
-            if (detail != "")
+            if (!string.IsNullOrEmpty(detail))
             {
                 mess += ": " + detail;
             }
-            if (id != "")
+            if (!string.IsNullOrEmpty(id))
             {
                 mess += " (" + id + ")";
             }
