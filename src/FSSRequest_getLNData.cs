@@ -87,9 +87,8 @@ namespace FssAgent
             // Periods are collected from the whole document in document order; each one's nested
             // treatPeriod (eln namespace) becomes its own object.
             var fullPeriods = row.SelectNodes("//elnMo:treatFullPeriod", nsMan);
-            foreach (var _ in fullPeriods)
+            foreach (XmlElement p in fullPeriods)
             {
-                XmlElement p = _ as XmlElement;
                 var fullPeriod = XmlToJson(p);
                 fullPeriod["treatPeriod"] = XmlToJson(p.SelectSingleNode(".//eln:treatPeriod", nsMan) as XmlElement);
                 treatPeriods.Add(fullPeriod);

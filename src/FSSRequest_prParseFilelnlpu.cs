@@ -55,8 +55,8 @@ namespace FssAgent
                     xRoot.AppendChild(xRowset);
 
                         // pXmlFile must be a JSON object; the cast yields null for anything else.
-                        XmlElement _ = FormatEln(doc, jsonParams["pXmlFile"] as JsonObject);
-                        xRowset.AppendChild(_);
+                        XmlElement xRow = FormatEln(doc, jsonParams["pXmlFile"] as JsonObject);
+                        xRowset.AppendChild(xRow);
 
             return doc;
         }
@@ -76,9 +76,9 @@ namespace FssAgent
 
             // Child elements follow the order of the JSON keys, so the caller's key order decides
             // the XML order.
-            foreach (KeyValuePair<string, JsonNode> _ in json)
+            foreach (KeyValuePair<string, JsonNode> field in json)
             {
-                switch (_.Key)
+                switch (field.Key)
                 {
                     case "servData":
                         XmlElement xServData = xmlDoc.CreateElement("servData", elnMoNS);
@@ -103,18 +103,18 @@ namespace FssAgent
                         // period gets ELN_{lnCode}_3_vk and ELN_{lnCode}_3_doc, which are the Ids
                         // that Sign uses for TreatFullPeriod_1 and TreatPeriod_1.
                         int num = 3;
-                        foreach (JsonNode __ in json["treatPeriods"] as JsonArray)
+                        foreach (JsonNode period in json["treatPeriods"] as JsonArray)
                         {
                             XmlElement treatFullPeriod = xmlDoc.CreateElement("treatFullPeriod", elnMoNS);
                             treatFullPeriod.SetAttribute("Id", wsuNS, $"ELN_{lnCode}_{num}_vk");
-                            JsonObject _json = __ as JsonObject;
+                            JsonObject periodJson = period as JsonObject;
                             // Only scalar fields are copied here; the nested treatPeriod object is
                             // handled separately just below.
-                            JsonToXmlAll(xmlDoc, treatFullPeriod, _json, elnNS);
+                            JsonToXmlAll(xmlDoc, treatFullPeriod, periodJson, elnNS);
 
                             XmlElement xTreatPeriod = xmlDoc.CreateElement("treatPeriod", elnNS);
                             xTreatPeriod.SetAttribute("Id", wsuNS, $"ELN_{lnCode}_{num}_doc");
-                                JsonToXmlAll(xmlDoc, xTreatPeriod, _json["treatPeriod"] as JsonObject, elnNS);
+                                JsonToXmlAll(xmlDoc, xTreatPeriod, periodJson["treatPeriod"] as JsonObject, elnNS);
                             treatFullPeriod.AppendChild(xTreatPeriod);
                             treatPeriods.AppendChild(treatFullPeriod);
                             num++;
@@ -133,7 +133,7 @@ namespace FssAgent
                     default:
                         // Any other key becomes a flat elnMo element, so nested objects in those
                         // keys are written only as the string JsonValToString returns.
-                        CreateXmlEl(xmlDoc, xRow, _.Key, json[_.Key], elnMoNS);
+                        CreateXmlEl(xmlDoc, xRow, field.Key, json[field.Key], elnMoNS);
                         break;
                 }
             }
@@ -286,11 +286,11 @@ namespace FssAgent
 
         public override string GetName()
         {
-            JsonObject _ = jsonParams["pXmlFile"] as JsonObject;
-            string surname = (string)_["surname"];
+            JsonObject pXmlFile = jsonParams["pXmlFile"] as JsonObject;
+            string surname = (string)pXmlFile["surname"];
             // The title depends only on whether lnResult is present: with it, the request is a
             // closing; without it, an opening or extension.
-            if (_.ContainsKey("lnResult"))
+            if (pXmlFile.ContainsKey("lnResult"))
                 return $"Закрытие ЭЛН {surname}";
             else
                 return $"Открытие(продление) ЭЛН {surname}";
@@ -298,10 +298,10 @@ namespace FssAgent
 
         public override string GetDescription()
         {            
-            JsonObject _ = jsonParams["pXmlFile"] as JsonObject;
+            JsonObject pXmlFile = jsonParams["pXmlFile"] as JsonObject;
             string ret = "";
-                ret += $"ЭЛН № {(string)_["lnCode"]}";
-                ret += $"\r\nФИО Пациента:\r\n {_["surname"]} {_["name"]} {_["patronymic"]}";
+                ret += $"ЭЛН № {(string)pXmlFile["lnCode"]}";
+                ret += $"\r\nФИО Пациента:\r\n {pXmlFile["surname"]} {pXmlFile["name"]} {pXmlFile["patronymic"]}";
             return ret;
         }
     }
