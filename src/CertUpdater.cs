@@ -58,20 +58,20 @@ namespace FssAgent
                 store.Close();
             }
 
-            X509Certificate2 oldCert=null;
+            X509Certificate2 foundCert=null;
             // A null thumbprint still enters this branch and simply matches nothing.
             if (thumbprint != "")
             {
                 int idx = allCerts.FindIndex(c => c.Thumbprint == thumbprint);
                 if (idx > -1)
-                    oldCert = Program.certUpd.allCerts[idx];
+                    foundCert = allCerts[idx];
             }
 
             // Compared by thumbprint, as a new scan gives new objects for the same certificate, so
             // the event fires only when the found certificate appears, goes or is another one.
-            if (oldCert?.Thumbprint != cert?.Thumbprint)
+            if (foundCert?.Thumbprint != cert?.Thumbprint)
             {
-                cert = oldCert;
+                cert = foundCert;
                 OnCertChanged();
             }
         }

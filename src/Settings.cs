@@ -39,7 +39,7 @@ namespace FssAgent
             {
                 return json[s].GetValue<string>();
             }
-            catch (Exception exc)
+            catch (Exception)
             {
                 return "";
             }
@@ -55,7 +55,7 @@ namespace FssAgent
             {
                 return json[s].GetValue<bool>();
             }
-            catch (Exception exc)
+            catch (Exception)
             {
                 return false;
             }
@@ -94,7 +94,7 @@ namespace FssAgent
                 // the next Reload.
                 Program.certUpd.thumbprint = GetJsonParam(json, "cert");
             }
-            catch (Exception exc)
+            catch (Exception)
             {
                 json = new JsonObject();
             }
