@@ -128,7 +128,7 @@ namespace FssAgent
             //		....
             //	</soapenv:Body>
             
-            var node = xmlDocument.SelectSingleNode( "//*[@wsu:Id='" + xmlId + "' or @wsu:ID='" + xmlId + "' or @wsu:ID='" + xmlId + "']", nspMan ) as XmlElement;
+            var node = xmlDocument.SelectSingleNode( "//*[@wsu:Id='" + xmlId + "' or @wsu:ID='" + xmlId + "']", nspMan ) as XmlElement;
             
             // Only the element being signed is copied into its own document, and the signature is
             // computed over that copy; the signed subtree must not change after this point.
@@ -179,9 +179,9 @@ namespace FssAgent
             var xmlSecurityTokenReference = xmlDocument.CreateElement("SecurityTokenReference", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd");
             keyInfoElement.AppendChild(xmlSecurityTokenReference);
             
-            var xmlSecurityTokenReference1 = xmlDocument.CreateElement("Reference", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd");
-            xmlSecurityTokenReference1.SetAttribute("URI", "#" + actorId);
-            xmlSecurityTokenReference.AppendChild(xmlSecurityTokenReference1);            
+            var xmlReference = xmlDocument.CreateElement("Reference", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd");
+            xmlReference.SetAttribute("URI", "#" + actorId);
+            xmlSecurityTokenReference.AppendChild(xmlReference);            
             return xmlDocument;
         }
 
@@ -202,7 +202,7 @@ namespace FssAgent
         /// </summary>
         private static XmlElement GetIdElement(XmlDocument document, string idValue)
         {
-            var node = document.SelectSingleNode( "//*[@wsu:Id='" + idValue + "' or @wsu:ID='" + idValue + "' or @wsu:ID='" + idValue + "']", nspMan );
+            var node = document.SelectSingleNode( "//*[@wsu:Id='" + idValue + "' or @wsu:ID='" + idValue + "']", nspMan );
             if( node == null ) {
                 return null;
             }

@@ -18,19 +18,19 @@ namespace FssAgent
 //ОГРН, СНИЛС
         public override XmlDocument GenerateBody(JsonNode jsonParams)
         {
-            XmlDocument body = new XmlDocument(FSSRequest.xmlNameTab);
+            XmlDocument body = new XmlDocument(xmlNameTab);
             // Every element uses the elnMo prefix and namespace from the shared name table so the
             // body matches the fund's schema when it is merged into the envelope.
-            XmlElement reqnode = body.CreateElement("elnMo", "getLNListBySnilsRequest", FSSRequest.elnMoNS);
+            XmlElement reqnode = body.CreateElement("elnMo", "getLNListBySnilsRequest", elnMoNS);
             body.AppendChild(reqnode);
-            XmlElement node1 = body.CreateElement("elnMo", "ogrn", FSSRequest.elnMoNS);
+            XmlElement node = body.CreateElement("elnMo", "ogrn", elnMoNS);
             // ogrn and snils must be present in params; a missing key gives a null cast and fails
             // body generation.
-            node1.InnerText = (string)jsonParams["ogrn"]!;
-            reqnode.AppendChild(node1);
-            node1 = body.CreateElement("elnMo", "snils", FSSRequest.elnMoNS);
-            node1.InnerText = (string)jsonParams["snils"]!; //нормализуем в сервере
-            reqnode.AppendChild(node1);
+            node.InnerText = (string)jsonParams["ogrn"]!;
+            reqnode.AppendChild(node);
+            node = body.CreateElement("elnMo", "snils", elnMoNS);
+            node.InnerText = (string)jsonParams["snils"]!; //нормализуем в сервере
+            reqnode.AppendChild(node);
             return body;
         }
 

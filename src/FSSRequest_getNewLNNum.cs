@@ -45,7 +45,7 @@ namespace FssAgent
 
         public override string GetName()
         {
-            return $"Получить новый номер ЭЛН";
+            return "Получить новый номер ЭЛН";
         }
     }
 

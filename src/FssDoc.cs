@@ -114,7 +114,7 @@ namespace FssAgent
                 SetRequestName((string)row["REQUEST_NAME"]);
                 // Any SEND value other than null or "0" counts as true, so "1", "Y" and "yes" all
                 // send.
-                sendRequest = row["SEND"] == null ? false : ((string)row["SEND"] == "0" ? false : true);
+                sendRequest = row["SEND"] != null && (string)row["SEND"] != "0";
                 SetSign(row["SIGN"] == null ? "" : (string)row["SIGN"]);
                 lastException = (string)row["ERROR_TYPE"];
                 lastExceptionMessage = (string)row["ERROR_MESSAGE"];
@@ -124,8 +124,7 @@ namespace FssAgent
                 if (row["XML"] != null)
                 {
                     XmlDocument request = new XmlDocument();
-                    string s = (string)row["XML"];
-                    request.LoadXml(s);
+                    request.LoadXml((string)row["XML"]);
                     fssRequest.request = request;
                 }
                 else
@@ -184,7 +183,7 @@ namespace FssAgent
                 // A NamedException from Sign, SendToFSS or a caller is reported by its name plus
                 // "Exception" (for example "FssSignException"), so the gateway sees which stage
                 // failed; any other exception is reported by its type name.
-                lastException = (e is NamedException ? (e as NamedException)!.name + "Exception" : e.GetType().Name);
+                lastException = e is NamedException named ? named.name + "Exception" : e.GetType().Name;
                 lastExceptionMessage = e.Message;
                 responseJson = new JsonObject();
                 responseJson["exception"] = lastException;
@@ -214,7 +213,7 @@ namespace FssAgent
                 {
                     // Signs are applied in the order given in the comma-separated list, one after
                     // another on the same request.
-                    foreach (var sign in signs!)
+                    foreach (var sign in signs)
                     {
                         fssRequest!.Sign(Program.certUpd!.cert!, sign);
                     }
